@@ -35,6 +35,7 @@ public static class FileOps
     const uint FLAG_SEQUENTIAL_SCAN = 0x08000000;
 
     public const uint ATTR_READONLY = 0x01;
+    public const uint ATTR_ARCHIVE = 0x20;
     public const uint ATTR_DIRECTORY = 0x10;
     public const uint ATTR_NORMAL = 0x80;
     public const uint ATTR_REPARSE = 0x400;
@@ -46,6 +47,7 @@ public static class FileOps
     public const int ERR_FILE_NOT_FOUND = 2;
     public const int ERR_PATH_NOT_FOUND = 3;
     public const int ERR_ACCESS_DENIED = 5;
+    public const int ERR_SHARING_VIOLATION = 32;
     public const int ERR_FILE_EXISTS = 80;
     public const int ERR_ALREADY_EXISTS = 183;
 
@@ -835,5 +837,30 @@ public static class FileOps
             }
         }
         return true;
+    }
+}
+
+// One directory entry as List fills it: attributes, size and the last-write
+// FILETIME straight from the find data.
+public class FsEntry
+{
+    public string name;
+    public uint attrs;
+    public bool isDir;
+    public bool isReparse;
+    public long size;
+    public long mtime;
+}
+
+// A Win32 failure of one file-system operation; the message names the
+// operation, the path and the code.
+public class FsError : Exception
+{
+    public readonly int code;
+
+    public FsError(string op, string path, int code)
+        : base(op + " " + path + ": win32 " + code)
+    {
+        this.code = code;
     }
 }

@@ -144,9 +144,9 @@ static string AcquireLock(out string detail) {
         info["mode"] = mode;
         int e = FileOps.Write(lockFile, Common.Bytes(info), true);   // createNew
         if (e == 0) { lockHeld = true; return null; }
-        if (e == FileOps.ERROR_ACCESS_DENIED) { detail = "cannot create " + lockFile; return "not-writable"; }
+        if (e == FileOps.ERR_ACCESS_DENIED) { detail = "cannot create " + lockFile; return "not-writable"; }
         // Besides the file-exists code, 183 (already exists) also means the lock is held.
-        if (e != FileOps.ERROR_FILE_EXISTS && e != 183) { detail = "lock: win32 " + e; return "io-error"; }
+        if (e != FileOps.ERR_FILE_EXISTS && e != 183) { detail = "lock: win32 " + e; return "io-error"; }
         Dictionary<string, object> held = Common.ReadJson(lockFile);
         // Num is read before the null check; with no JSON, heldPid is 0 and the takeover log shows
         // pid 0.
@@ -163,7 +163,7 @@ static string AcquireLock(out string detail) {
         }
         Common.Log("锁的持有者已不在（pid " + heldPid + "），接管");
         int d = FileOps.DeleteFile(lockFile);
-        if (d == FileOps.ERROR_ACCESS_DENIED) { detail = "cannot remove stale " + lockFile; return "not-writable"; }
+        if (d == FileOps.ERR_ACCESS_DENIED) { detail = "cannot remove stale " + lockFile; return "not-writable"; }
     }
     detail = "lock contended"; return "locked";
 }
@@ -404,13 +404,13 @@ static int[] ApplyReadOnly(string dir, HashSet<string> mutable) {
         // Reparse points are left alone, so no attribute change goes through a link to a target
         // outside the tree.
         if (e.isReparse) continue;
-        bool ro = (e.attrs & FileOps.FILE_ATTRIBUTE_READONLY) != 0;
+        bool ro = (e.attrs & FileOps.ATTR_READONLY) != 0;
         bool wantWrite = mutable.Contains(kv.Key.ToLowerInvariant());
         // When the read-only bit already matches the mutable set, nothing is written. Rerunning
         // over a finished tree changes nothing.
         if (wantWrite == !ro) continue;   // 已经对了
         // Mutable files lose the read-only bit; every other file gains it.
-        uint want = wantWrite ? (e.attrs & ~FileOps.FILE_ATTRIBUTE_READONLY) : (e.attrs | FileOps.FILE_ATTRIBUTE_READONLY);
+        uint want = wantWrite ? (e.attrs & ~FileOps.ATTR_READONLY) : (e.attrs | FileOps.ATTR_READONLY);
         if (FileOps.SetAttrs(FileOps.Join(dir, kv.Key), want) == 0) ok++; else fail++;
     }
     return new[] { ok, fail };
@@ -427,7 +427,7 @@ static void WriteOkMarker(string dir, string version, string exe) {
     FileOps.DeleteFile(p);
     int e = FileOps.Write(p, Common.Bytes(m), true);
     if (e != 0) throw new FsError("write", p, e);
-    FileOps.SetAttrs(p, FileOps.FILE_ATTRIBUTE_READONLY);
+    FileOps.SetAttrs(p, FileOps.ATTR_READONLY);
 }
 
 static void RenameDir(string from, string to) {
@@ -437,13 +437,13 @@ static void RenameDir(string from, string to) {
     for (int i = 0; i < 10; i++) {
         // 0x8 is MOVEFILE_WRITE_THROUGH, so the call returns only after the rename has reached the
         // disk.
-        e = FaultOn("stage.rename-denied") ? FileOps.ERROR_ACCESS_DENIED : FileOps.Move(from, to, 0x8);  // MOVEFILE_WRITE_THROUGH
+        e = FaultOn("stage.rename-denied") ? FileOps.ERR_ACCESS_DENIED : FileOps.Move(from, to, 0x8);  // MOVEFILE_WRITE_THROUGH
         if (e == 0) return;
         Thread.Sleep(200);
     }
     // Lock holders are only looked up for access-denied or sharing errors. Other codes are
     // reported without that summary.
-    if (e == FileOps.ERROR_ACCESS_DENIED || e == FileOps.ERROR_SHARING_VIOLATION) raw = " | " + Holders.SafeSummary(from, true);
+    if (e == FileOps.ERR_ACCESS_DENIED || e == FileOps.ERR_SHARING_VIOLATION) raw = " | " + Holders.SafeSummary(from, true);
     string hint = raw;
     if (hint.Length > 0) Common.Log("改名失败诊断：" + hint);
     throw new FsError("rename", from + " -> " + to + hint, e);
@@ -590,7 +590,7 @@ static void Stage(Dictionary<string, object> plan) {
     if (lockWhy != null) throw new ToolFail(lockWhy, lockDetail);
 
     int probeRoot = ProbeRootWritable();
-    if (probeRoot == FileOps.ERROR_ACCESS_DENIED) { Elevate("install root not writable"); return; }
+    if (probeRoot == FileOps.ERR_ACCESS_DENIED) { Elevate("install root not writable"); return; }
     if (probeRoot != 0) throw new ToolFail("io-error", "install root write probe: win32 " + probeRoot);
     ms["lock"] = sw.ElapsedMilliseconds; sw.Restart();
 
@@ -611,7 +611,7 @@ static void Stage(Dictionary<string, object> plan) {
     if (probeErr == 0) FileOps.DeleteFile(probe);
     // Access denied leads to elevation only when elevation is allowed and this is not already the
     // elevated copy. Otherwise the run copies.
-    if (probeErr == FileOps.ERROR_ACCESS_DENIED && allowElevation && !elevated) { Elevate("hard link to current version denied"); return; }
+    if (probeErr == FileOps.ERR_ACCESS_DENIED && allowElevation && !elevated) { Elevate("hard link to current version denied"); return; }
     bool canLink = probeErr == 0;
     Common.Log(canLink ? "链接探针通过" : "链接探针失败（win32 " + probeErr + "），本次整份复制");
     ms["probe"] = sw.ElapsedMilliseconds; sw.Restart();
@@ -798,7 +798,7 @@ static void UpdateRootLauncher(string rootExe, string shipped) {
         if (e != 0) { result["launcherNote"] = "copy failed: win32 " + e; return; }
         // Setting only the archive attribute clears a read-only bit copied from the version tree.
         // Otherwise the replace could not take the file.
-        FileOps.SetAttrs(tmp, FileOps.FILE_ATTRIBUTE_ARCHIVE);
+        FileOps.SetAttrs(tmp, FileOps.ATTR_ARCHIVE);
         FileOps.Flush(tmp);
         // 短重试：换不成就放弃，只记在结果里。
         for (int i = 0; i < 10; i++) { e = FileOps.Replace(tmp, rootExe); if (e == 0) break; Thread.Sleep(200); }
@@ -892,14 +892,14 @@ static void Migrate(Dictionary<string, object> plan) {
     }
 
     int probeRoot = ProbeRootWritable();
-    if (probeRoot == FileOps.ERROR_ACCESS_DENIED) { Elevate("install root not writable"); return; }
+    if (probeRoot == FileOps.ERR_ACCESS_DENIED) { Elevate("install root not writable"); return; }
     if (probeRoot != 0) throw new ToolFail("io-error", "install root write probe: win32 " + probeRoot);
     // A versions directory created here is removed again on every early exit below, so a run that
     // gave up leaves the root as it was.
     bool madeVersions = !FileOps.IsDir(versions);
     if (madeVersions) {
         int me = FileOps.MakeDir(versions);
-        if (me == FileOps.ERROR_ACCESS_DENIED) { Elevate("cannot create " + versions); return; }
+        if (me == FileOps.ERR_ACCESS_DENIED) { Elevate("cannot create " + versions); return; }
         if (me != 0) throw new FsError("mkdir", versions, me);
     }
     string lockReason = AcquireLock(out lockDetail);
@@ -918,7 +918,7 @@ static void Migrate(Dictionary<string, object> plan) {
     if (!linkOk) {
         ReleaseLock();
         if (madeVersions) FileOps.RemoveDir(versions);
-        if (probeErr == FileOps.ERROR_ACCESS_DENIED && allowElevation && !elevated) { Elevate("hard link to main program denied"); return; }
+        if (probeErr == FileOps.ERR_ACCESS_DENIED && allowElevation && !elevated) { Elevate("hard link to main program denied"); return; }
         throw new ToolFail("no-hardlink", "win32 " + probeErr);
     }
     ms["probe"] = sw.ElapsedMilliseconds; sw.Restart();
@@ -1043,7 +1043,7 @@ static void SwapRootExe(string exe, string rootExe, string legacy, string newDir
     FileOps.DeleteFile(tmp);
     int e = FileOps.Copy(launcherSrc, tmp, true);
     if (e != 0) throw new FsError("copy", launcherSrc + " -> " + tmp, e);
-    FileOps.SetAttrs(tmp, FileOps.FILE_ATTRIBUTE_ARCHIVE);
+    FileOps.SetAttrs(tmp, FileOps.ATTR_ARCHIVE);
     FileOps.Flush(tmp);
     e = FileOps.Replace(tmp, next);
     if (e != 0) { FileOps.DeleteFile(tmp); throw new FsError("rename", tmp + " -> " + next, e); }
@@ -1226,7 +1226,7 @@ static void MigrateSwap() {
     if (!Common.HasMarker(launcherSrc)) throw new ToolFail("bad-layout", "no launcher to install under " + newDir);
 
     int probeRoot = ProbeRootWritable();
-    if (probeRoot == FileOps.ERROR_ACCESS_DENIED) { Elevate("install root not writable"); return; }
+    if (probeRoot == FileOps.ERR_ACCESS_DENIED) { Elevate("install root not writable"); return; }
     if (probeRoot != 0) throw new ToolFail("io-error", "install root write probe: win32 " + probeRoot);
     string lockDetail; string lockWhy = AcquireLock(out lockDetail);
     if (lockWhy == "not-writable") { Elevate(lockDetail); return; }
@@ -1324,7 +1324,7 @@ static string MigrateCleanup(List<object> removed, List<object> failed, string c
             string tmp = dst + ".tmp-" + Process.GetCurrentProcess().Id;
             FileOps.DeleteFile(tmp);
             if (FileOps.Copy(src, tmp, true) != 0) continue;
-            FileOps.SetAttrs(tmp, FileOps.FILE_ATTRIBUTE_ARCHIVE);
+            FileOps.SetAttrs(tmp, FileOps.ATTR_ARCHIVE);
             // The temporary copy is swapped in with a replace. If that fails, the temporary copy
             // is removed and the version keeps its own file.
             if (FileOps.Replace(tmp, dst) != 0) FileOps.DeleteFile(tmp);
@@ -1361,4 +1361,10 @@ static string MigrateCleanup(List<object> removed, List<object> failed, string c
     return null;
 }
 
+}
+
+// 工具失败：reason 是写进结果的原因码，Message 是 detail。
+public class ToolFail : Exception {
+    public readonly string reason;
+    public ToolFail(string reason, string detail) : base(detail) { this.reason = reason; }
 }
