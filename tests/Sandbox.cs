@@ -5,6 +5,9 @@ using System.IO;
 using System.Text;
 using System.Web.Script.Serialization;
 
+// The tests start, hold and kill processes and look for them by name; run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 // Starts the built programs as the README does and reads what they leave behind.
 static class Sandbox
 {
@@ -36,6 +39,7 @@ static class Sandbox
         File.WriteAllText(file, Json.Serialize(value));
     }
 
+    // Mono splits the arguments by shell rules: a \ escapes, so paths go with /.
     public static Process Start(string file, IEnumerable<string> args, string cwd = null, IDictionary<string, string> env = null)
     {
         StringBuilder line = new StringBuilder();
