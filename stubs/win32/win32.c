@@ -561,13 +561,13 @@ typedef struct { HANDLE process, thread; DWORD processId, threadId; } PROCESS_IN
 BOOL CreateProcessW(const WCHAR *app, const WCHAR *cmd, void *procAttrs, void *threadAttrs, BOOL inheritHandles,
                     DWORD flags, void *env, const WCHAR *cwd, void *startupInfo, PROCESS_INFORMATION *pi)
 {
-    static char line[1 << 16];
-    char image[PATH_MAX], dir[PATH_MAX] = "", mz[2] = { 0, 0 };
+    char image[PATH_MAX], dir[PATH_MAX] = "", mz[2] = { 0, 0 }, *line = malloc(1 << 16);
     struct stat st;
     (void)procAttrs; (void)threadAttrs; (void)inheritHandles; (void)flags; (void)env; (void)startupInfo;
-    if (!utf8_of(cmd, line, sizeof line)) return fail(206);
+    if (!utf8_of(cmd, line, 1 << 16)) { free(line); return fail(206); }
     char *storage;
     char **argv = split_command_line(line, &storage);
+    free(line);
     int ok = app && *app ? path_of(app, image) : argv[0] && snprintf(image, sizeof image, "%s", argv[0]) > 0;
     if (ok && !(app && *app)) for (char *c = image; *c; c++) if (*c == '\\') *c = '/';
     int code = !ok ? ERR_FILE_NOT_FOUND : stat(image, &st) != 0 ? win32_code(errno, image) : 0;
@@ -641,15 +641,14 @@ static ssize_t read_cmdline(int pid, char *buf, size_t cap)
    process's current directory. */
 BOOL QueryFullProcessImageNameW(HANDLE h, DWORD flags, WCHAR *name, DWORD *size)
 {
-    static char args[1 << 16];
-    char link[64], image[2 * PATH_MAX], cwd[PATH_MAX];
+    char link[64], image[2 * PATH_MAX], cwd[PATH_MAX], *args = malloc(1 << 16);
     int pid = pid_of(h);
     (void)flags;
     snprintf(link, sizeof link, "/proc/%d/exe", pid);
-    if (!read_link(link, image)) return fail(ERR_ACCESS_DENIED);
+    if (!read_link(link, image)) { free(args); return fail(ERR_ACCESS_DENIED); }
     const char *base = strrchr(image, '/') ? strrchr(image, '/') + 1 : image;
     ssize_t n;
-    if (strncmp(base, "mono", 4) == 0 && (n = read_cmdline(pid, args, sizeof args)) > 0) {
+    if (strncmp(base, "mono", 4) == 0 && (n = read_cmdline(pid, args, 1 << 16)) > 0) {
         for (char *a = args + strlen(args) + 1; a < args + n; a += strlen(a) + 1) {
             size_t len = strlen(a);
             if (a[0] == '-' || len < 4 || strcasecmp(a + len - 4, ".exe") != 0) continue;
@@ -659,6 +658,7 @@ BOOL QueryFullProcessImageNameW(HANDLE h, DWORD flags, WCHAR *name, DWORD *size)
             break;
         }
     }
+    free(args);
     long w = utf16_of(image, name, *size, 1);
     if (w < 0) return fail(ERR_INSUFFICIENT_BUFFER);
     *size = (DWORD)w;
@@ -689,12 +689,10 @@ BOOL IsProcessInJob(HANDLE process, HANDLE job, BOOL *result)
    arguments quoted as Common.Quote does. */
 uint32_t NtQueryInformationProcess(HANDLE h, int cls, void *buf, int len, int *retLen)
 {
-    static char args[1 << 16], line[3 << 16];
-    static WCHAR text[3 << 16];
     if (cls != 60) return STATUS_INVALID_INFO_CLASS;
-    ssize_t n = read_cmdline(pid_of(h), args, sizeof args);
-    if (n < 0) return STATUS_INVALID_HANDLE;
-    char *o = line;
+    char *args = malloc(1 << 16), *line = malloc(3 << 16), *o = line;
+    WCHAR *text = malloc(sizeof(WCHAR) * (3 << 16));
+    ssize_t n = read_cmdline(pid_of(h), args, 1 << 16);
     for (char *a = args; a < args + n; a += strlen(a) + 1) {
         if (o != line) *o++ = ' ';
         if (*a && !strpbrk(a, " \t\"")) { o += sprintf(o, "%s", a); continue; }
@@ -710,18 +708,24 @@ uint32_t NtQueryInformationProcess(HANDLE h, int cls, void *buf, int len, int *r
         *o++ = '"';
     }
     *o = 0;
-    long units = utf16_of(line, text, sizeof text / sizeof *text, 0);
+    long units = n < 0 ? 0 : utf16_of(line, text, 3 << 16, 0);
     if (units > 0x7FFE) units = 0x7FFE;
     int header = 2 * (int)sizeof(void *), needed = header + (int)(units + 1) * 2;
+    uint32_t status = n < 0 ? STATUS_INVALID_HANDLE : len < needed ? STATUS_INFO_LENGTH_MISMATCH : 0;
     if (retLen) *retLen = needed;
-    if (len < needed) return STATUS_INFO_LENGTH_MISMATCH;
-    uint16_t *lengths = buf;
-    lengths[0] = (uint16_t)(units * 2);
-    lengths[1] = (uint16_t)(units * 2 + 2);
-    WCHAR *data = (WCHAR *)((char *)buf + header);
-    memcpy(data, text, (size_t)(units + 1) * 2);
-    *(void **)((char *)buf + sizeof(void *)) = data;
-    return 0;
+    if (status == 0) {
+        uint16_t *lengths = buf;
+        lengths[0] = (uint16_t)(units * 2);
+        lengths[1] = (uint16_t)(units * 2 + 2);
+        WCHAR *data = (WCHAR *)((char *)buf + header);
+        memcpy(data, text, (size_t)units * 2);
+        data[units] = 0;
+        *(void **)((char *)buf + sizeof(void *)) = data;
+    }
+    free(args);
+    free(line);
+    free(text);
+    return status;
 }
 
 typedef struct { dev_t dev; ino_t ino; uintptr_t *pids; int count, cap; } HOLDERS;
