@@ -13,19 +13,10 @@ public class LauncherJobTests
 {
     static string W(string path) { return path.Replace('/', '\\'); }
 
-    static void Put(string path, string text, bool readOnly = false)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(path));
-        File.WriteAllText(path, text);
-        if (readOnly) Stat("chmod", "a-w", path);
-    }
+    static void Put(string path, string text, bool readOnly = false) { Sandbox.Put(path, text, readOnly ? "a-w" : null); }
 
-    // stat's format (%i inode, %h links, %a mode) for a path, or another tool's output.
-    static string Stat(string tool, string arg, string path)
-    {
-        using (Process p = Sandbox.Start(tool, new[] { arg, path })) { string s = p.StandardOutput.ReadToEnd().Trim(); p.WaitForExit(); return s; }
-    }
-    static string Stat(string format, string path) { return Stat("stat", "-c" + format, path); }
+    // stat's format (%i inode, %a mode) for a path.
+    static string Stat(string format, string path) { return Sandbox.Output("stat", "-c" + format, path); }
 
     static Dictionary<string, object> Entry(string rel, string src)
     {
@@ -257,7 +248,7 @@ public class LauncherJobTests
         Assert.True(File.Exists(r + "/App.legacy.exe"));
 
         Put(TrialFile(d), "{\"version\":\"1.0\",\"attempts\":1,\"confirmed\":true,\"rolledBack\":null}");
-        Stat("chmod", "u+w", r + "/data/state.db");
+        Sandbox.Output("chmod", "u+w", r + "/data/state.db");
         Put(r + "/data/state.db", "state v2");
         File.SetLastWriteTimeUtc(r + "/data/state.db", DateTime.UtcNow.AddMinutes(1));
         Dictionary<string, object> res = Sandbox.Launcher(Env(d), "--sxs-migrate-cleanup", r);
@@ -283,11 +274,6 @@ public class LauncherJobTests
         Assert.Null(Sandbox.ReadJson(r + "/current.json")["legacyExe"]);
     }
 
-    static int DeadPid()
-    {
-        using (Process p = Process.Start("true")) { p.WaitForExit(); return p.Id; }
-    }
-
     [Fact]
     public void GcKeepsCurrentAndPreviousAndRemovesLeftovers()
     {
@@ -296,7 +282,7 @@ public class LauncherJobTests
         Put(r + "/versions/.probe-42", "probe");
         Put(r + "/current.json", "{\"schema\":1,\"current\":\"1.2\",\"previous\":\"1.1\",\"exe\":\"App.exe\"}");
         foreach (string f in new[] { "App.exe", "current.json.tmp-7", "App.exe.new", "App.exe.new.tmp-8" }) Put(r + "/" + f, f);
-        int dead = DeadPid(), live = Process.GetCurrentProcess().Id;
+        int dead = Sandbox.DeadPid(), live = Process.GetCurrentProcess().Id;
         foreach (string leftover in new[] { "main.new-" + dead, "main.old-" + dead, "main.new-" + live }) Directory.CreateDirectory(python + "/" + leftover);
         Dictionary<string, object> res = Sandbox.Launcher(Env(d), "--sxs-gc", r);
         Assert.Equal(new object[] { true, true }, new[] { res["ok"], res["done"] });
@@ -311,7 +297,7 @@ public class LauncherJobTests
     public void StageStopsWhenItsParentIsGone()
     {
         string d = Sandbox.NewDir();
-        Dictionary<string, object> res = Run(d, "stage", StageRoot(d), null, "--sxs-parent", DeadPid() + ":0");
+        Dictionary<string, object> res = Run(d, "stage", StageRoot(d), null, "--sxs-parent", Sandbox.DeadPid() + ":0");
         Assert.Equal("parent-gone", res["reason"]);
         Assert.Equal("1.0", Sandbox.ReadJson(d + "/r/current.json")["current"]);
         Assert.Equal(new[] { "0.9", "1.0" }, Names(d + "/r/versions"));

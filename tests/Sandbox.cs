@@ -33,10 +33,25 @@ static class Sandbox
         return File.Exists(file) ? Json.DeserializeObject(File.ReadAllText(file)) as Dictionary<string, object> : null;
     }
 
-    public static void WriteJson(string file, object value)
+    public static void WriteJson(string file, object value) { Put(file, Json.Serialize(value)); }
+
+    // Writes a file, making its folder; mode, when given, goes to chmod ("a-w", "+x").
+    public static void Put(string path, string text, string mode = null)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(file));
-        File.WriteAllText(file, Json.Serialize(value));
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        File.WriteAllText(path, text);
+        if (mode != null) Output("chmod", mode, path);
+    }
+
+    // What a tool prints, trimmed.
+    public static string Output(string tool, params string[] args)
+    {
+        using (Process p = Start(tool, args)) { string s = p.StandardOutput.ReadToEnd().Trim(); p.WaitForExit(); return s; }
+    }
+
+    public static int DeadPid()
+    {
+        using (Process p = Process.Start("true")) { p.WaitForExit(); return p.Id; }
     }
 
     // Mono splits the arguments by shell rules: a \ escapes, so paths go with /.

@@ -13,17 +13,12 @@ public class UpdaterJobTests
 {
     static string RunOnceFile(string d) { return d + "/home/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/runonce/values.xml"; }
 
-    static void Put(string path, string text)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(path));
-        File.WriteAllText(path, text);
-    }
+    static void Put(string path, string text) { Sandbox.Put(path, text); }
 
     // The app stand-in, tagged so the old program can be told from the new one.
     static void App(string path, string tag)
     {
-        Put(path, File.ReadAllText(Path.Combine(Sandbox.Build, "../stubs/app/app.sh")) + "# " + tag + "\n");
-        using (Process p = Process.Start("chmod", "+x " + path)) p.WaitForExit();
+        Sandbox.Put(path, File.ReadAllText(Path.Combine(Sandbox.Build, "../stubs/app/app.sh")) + "# " + tag + "\n", "+x");
     }
 
     // Ops: App.exe and a new file (the coupled group), app.asar replaced, core.dll deleted.
@@ -41,7 +36,7 @@ public class UpdaterJobTests
         Func<string, string, long?, bool, string, Dictionary<string, object>> op = (src, dst, size, hadOld, group) =>
             new Dictionary<string, object> { { "src", src }, { "dst", r + dst }, { "backup", b + dst }, { "size", size }, { "hadOld", hadOld }, { "group", group } };
         Dictionary<string, object> plan = new Dictionary<string, object> {
-            { "pid", DeadPid() }, { "exePath", r + "/App.exe" }, { "applyId", "apply-7" },
+            { "pid", Sandbox.DeadPid() }, { "exePath", r + "/App.exe" }, { "applyId", "apply-7" },
             { "relaunchArgs", boots ? new[] { "--boot-ok", st + "/boot-ok.json", "apply-7", "fp-new" } : new[] { "--no-boot" } },
             { "ops", new[] { op(s + "/App.exe", "/App.exe", new FileInfo(s + "/App.exe").Length, true, "coupled"),
                              op(s + "/new.dll", "/resources/new.dll", 7, false, "coupled"),
@@ -55,11 +50,6 @@ public class UpdaterJobTests
                 { "recoverExe", st + "/recover/assist-updater" }, { "runOnceName", "AssistShellRecover" }, { "bootWatchSeconds", 10 },
                 { "fromFp", "fp-old" }, { "targetFp", "fp-new" } };
         return plan;
-    }
-
-    static int DeadPid()
-    {
-        using (Process p = Process.Start("true")) { p.WaitForExit(); return p.Id; }
     }
 
     // Starts the updater as the README does; returns its pid once it has exited with 0.
