@@ -311,6 +311,8 @@ public class LauncherJobTests
         plan["faultInjection"] = new Dictionary<string, object> { { "spec", "stage.linking-half:kill" } };
         Assert.Null(Run(d, "stage", plan, Env(d, "stage.linking-half:kill")));
         Assert.Equal(new[] { ".stage.lock", ".staging-1.1", "0.9", "1.0" }, Names(d + "/r/versions"));
+        object killed = Sandbox.ReadJson(d + "/r/versions/.stage.lock")["pid"];
+        Assert.True(Sandbox.WaitFor(() => !Directory.Exists("/proc/" + killed), 30));
         Assert.Equal(true, Run(d, "stage", plan)["ok"]);
         Assert.Equal(new[] { "1.0", "1.1" }, Names(d + "/r/versions"));
     }

@@ -43,14 +43,16 @@ public class StandInJobTests
         Process app = Sandbox.Start(Path.Combine(dir, "App.exe"), new[] { "-c", "sleep 30; :" });
         try
         {
-            Thread.Sleep(500);   // the holders open their files and directories
-            Assert.Equal("pid=" + app.Id + " exe=" + FileOps.Join(rootArg, @"versions\1.0\App.exe"), Instances.OtherInstance(rootArg, "App.exe", "assist-launcher.exe"));
+            // Mono's GetProcessesByName throws while any process exits, so the lookup is retried.
+            string found = null;
+            Sandbox.WaitFor(() => (found = Instances.OtherInstance(rootArg, "App.exe", "assist-launcher.exe")) != null, 5);
+            Assert.Equal("pid=" + app.Id + " exe=" + FileOps.Join(rootArg, @"versions\1.0\App.exe"), found);
         }
         finally { Sandbox.Kill(app); }
         Process helper = Sandbox.Start(Path.Combine(dir, "App.exe"), new[] { "-c", "sleep 30; :", "--type=renderer" });
         try
         {
-            Thread.Sleep(500);   // the holders open their files and directories
+            Thread.Sleep(500);   // the helper is running App.exe
             Assert.Null(Instances.OtherInstance(rootArg, "App.exe", "assist-launcher.exe"));
         }
         finally { Sandbox.Kill(helper); }
