@@ -67,11 +67,16 @@ static class Sandbox
 
     // The launcher prints its result as one line; a background copy it starts may keep stdout open,
     // so only that line is read.
-    public static Dictionary<string, object> Launcher(IDictionary<string, string> env, params string[] args)
+    static Process StartLauncher(IDictionary<string, string> env, string[] args)
     {
         List<string> all = new List<string> { Path.Combine(Build, "assist-launcher.exe") };
         all.AddRange(args);
-        using (Process p = Start("mono", all, null, env))
+        return Start("mono", all, null, env);
+    }
+
+    public static Dictionary<string, object> Launcher(IDictionary<string, string> env, params string[] args)
+    {
+        using (Process p = StartLauncher(env, args))
         {
             string first = p.StandardOutput.ReadLine();
             p.WaitForExit();
@@ -81,9 +86,7 @@ static class Sandbox
 
     public static int LauncherExitCode(params string[] args)
     {
-        List<string> all = new List<string> { Path.Combine(Build, "assist-launcher.exe") };
-        all.AddRange(args);
-        using (Process p = Start("mono", all)) { p.StandardOutput.ReadToEnd(); p.WaitForExit(); return p.ExitCode; }
+        using (Process p = StartLauncher(null, args)) { p.StandardOutput.ReadToEnd(); p.WaitForExit(); return p.ExitCode; }
     }
 
     // A process holding something: "sleep 60" from cwd, or with file open on descriptor 3.
