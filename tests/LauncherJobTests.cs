@@ -274,21 +274,33 @@ public class LauncherJobTests
         Assert.Null(Sandbox.ReadJson(r + "/current.json")["legacyExe"]);
     }
 
+    // 0.9 runs its App.exe (a copy of sh) meanwhile, so it stays as in use.
     [Fact]
-    public void GcKeepsCurrentAndPreviousAndRemovesLeftovers()
+    public void GcKeepsCurrentPreviousAndVersionsInUseAndRemovesLeftovers()
     {
         string d = Sandbox.NewDir(), r = d + "/r", python = r + "/resources/assets/python";
         foreach (string v in new[] { "1.0", "1.1", "1.2", ".staging-1.3" }) Put(r + "/versions/" + v + "/App.exe", v);
+        Directory.CreateDirectory(r + "/versions/0.9");
+        File.Copy("/bin/sh", r + "/versions/0.9/App.exe");
         Put(r + "/versions/.probe-42", "probe");
         Put(r + "/current.json", "{\"schema\":1,\"current\":\"1.2\",\"previous\":\"1.1\",\"exe\":\"App.exe\"}");
         foreach (string f in new[] { "App.exe", "current.json.tmp-7", "App.exe.new", "App.exe.new.tmp-8" }) Put(r + "/" + f, f);
         int dead = Sandbox.DeadPid(), live = Process.GetCurrentProcess().Id;
         foreach (string leftover in new[] { "main.new-" + dead, "main.old-" + dead, "main.new-" + live }) Directory.CreateDirectory(python + "/" + leftover);
-        Dictionary<string, object> res = Sandbox.Launcher(Env(d), "--sxs-gc", r);
-        Assert.Equal(new object[] { true, true }, new[] { res["ok"], res["done"] });
+        Dictionary<string, object> res;
+        Process app = Sandbox.Start(r + "/versions/0.9/App.exe", new[] { "-c", "sleep 30; :" });
+        try
+        {
+            System.Threading.Thread.Sleep(500);   // App.exe is running
+            res = Sandbox.Launcher(Env(d), "--sxs-gc", r, "--result", d + "/gc.json");
+        }
+        finally { Sandbox.Kill(app); }
+        Assert.Equal(new object[] { true, false }, new[] { res["ok"], res["done"] });
+        Assert.Equal(new object[] { W(r) + @"\versions\0.9 (in use)" }, res["failed"]);
+        Assert.Equal(Sandbox.Json.Serialize(res), File.ReadAllText(d + "/gc.json"));
         Assert.Equal(new object[] { "1.1", "1.2", "main.new-" + live }, ((IEnumerable)res["kept"]).Cast<object>().OrderBy(k => k.ToString(), StringComparer.Ordinal).ToArray());
         Assert.Equal(8, ((ICollection)res["removed"]).Count);
-        Assert.Equal(new[] { "1.1", "1.2" }, Names(r + "/versions"));
+        Assert.Equal(new[] { "0.9", "1.1", "1.2" }, Names(r + "/versions"));
         Assert.Equal(new[] { "App.exe", "current.json", "resources", "versions" }, Names(r));
         Assert.Equal(new[] { "main.new-" + live }, Names(python));
     }

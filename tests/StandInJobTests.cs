@@ -28,7 +28,9 @@ public class StandInJobTests
             Assert.Equal(5, r["total"]);
             Assert.Equal(r["total"], r["scanned"]);
             Assert.Equal(Sandbox.Json.Serialize(r), Sandbox.Json.Serialize(Sandbox.ReadJson(resultFile)));
-            Assert.Equal(false, Sandbox.Launcher(null, "--sxs-who-holds", Path.Combine(d, "missing"))["exists"]);
+            // The parent fields probe the parent, which exists.
+            Dictionary<string, object> missing = Sandbox.Launcher(null, "--sxs-who-holds", Path.Combine(d, "missing"));
+            Assert.Equal(new object[] { false, 0, 0 }, new[] { missing["exists"], missing["parentAdd"], missing["parentDeleteChild"] });
         }
         finally { Sandbox.Kill(byCwd); Sandbox.Kill(byFile); }
     }

@@ -333,7 +333,7 @@ public static class Common
                 {
                     // A process that is inaccessible or already gone throws on MainModule and is
                     // skipped.
-                    try { if (string.Equals(p.MainModule.FileName, exePath, StringComparison.OrdinalIgnoreCase)) return true; }
+                    try { if (string.Equals(p.MainModule.FileName.Replace('/', '\\'), exePath, StringComparison.OrdinalIgnoreCase)) return true; }
                     catch { }
                 }
             }

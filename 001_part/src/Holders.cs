@@ -226,7 +226,7 @@ public static class Holders
         Dictionary<string, object> r;
         try
         {
-            r = Describe(Path.GetFullPath(path), tree);
+            r = Describe(Path.GetFullPath(path).Replace('/', '\\'), tree);
             r["ok"] = true;
         }
         catch (Exception e)

@@ -1141,7 +1141,7 @@ public static int RunRootTool(string m, string rootArg, string[] argv, string re
         root = Common.NormalizeRoot(rootArg);
         versions = FileOps.Join(root, "versions");
         stateDir = Common.DefaultStateDir(root);
-        resultFile = string.IsNullOrEmpty(resFile) ? null : Path.GetFullPath(resFile);
+        resultFile = string.IsNullOrEmpty(resFile) ? null : Path.GetFullPath(resFile).Replace('/', '\\');
     } catch { return 2; }
     selfArgs = argv;
     Common.SetLog(string.IsNullOrEmpty(logArg) ? FileOps.Join(stateDir, "tool.log") : logArg, 512 << 10);
