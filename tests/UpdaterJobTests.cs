@@ -170,6 +170,26 @@ public class UpdaterJobTests
     }
 
     [Fact]
+    public void ShellGivesUpWhileTheInstallRootIsBusy()
+    {
+        string d = Sandbox.NewDir();
+        Dictionary<string, object> plan = Plan(d, true);
+        ((Dictionary<string, object>)plan["shell"])["processWaitSeconds"] = 1;
+        File.Copy("/bin/sh", d + "/root/helper.exe");
+        Process helper = Sandbox.Start(d + "/root/helper.exe", new[] { "-c", "sleep 30; :" });
+        Dictionary<string, object> receipt;
+        // Stage 2 looks at the install root after stage 1 has exited, so the helper runs until the receipt.
+        try { Run(d, plan); receipt = Receipt(d); }
+        finally { Sandbox.Kill(helper); }
+        Dictionary<string, object> shell = (Dictionary<string, object>)receipt["shell"];
+        Assert.Equal(new object[] { false, "install-root-busy", false }, new[] { receipt["ok"], shell["reason"], shell["applied"] });
+        AssertOldFilesBack(d);
+        Assert.True(File.Exists(d + "/stage/App.exe") && !Directory.Exists(d + "/bak"), "files touched");
+        Assert.False(File.Exists(d + "/state/pending.json") || File.Exists(d + "/state/committed.json"));
+        Starts(d, 1);
+    }
+
+    [Fact]
     public void RecoverPutsBackAnUpdateKilledMidway()
     {
         string d = Sandbox.NewDir();

@@ -736,7 +736,7 @@ public static class Updater {
     // 进程快照 + 映像路径前缀。startedAfter 非 MinValue 时，只认在它之后启动、路径在 installRoot 下的进程
     // （用于结束新版残留进程）。
 
-    static string NormalizeDir(string dir) { return Path.GetFullPath(dir).TrimEnd('\\', '/') + "\\"; }
+    static string NormalizeDir(string dir) { return Path.GetFullPath(dir).Replace('/', '\\').TrimEnd('\\', '/') + "\\"; }
 
     static List<string> ProcessesUnder(string installRoot, DateTime startedAfter) {
         List<string> busy = new List<string>();
