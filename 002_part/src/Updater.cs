@@ -316,8 +316,12 @@ public static class Updater {
             Directory.CreateDirectory(Path.GetDirectoryName(plan.commitManifest.to));
             // The committed manifest is replaced only after a full verify, so it never names files
             // that are not in place.
-            if (File.Exists(plan.commitManifest.to)) File.Delete(plan.commitManifest.to);
-            if (File.Exists(plan.commitManifest.from)) File.Move(plan.commitManifest.from, plan.commitManifest.to);
+            try {
+                if (File.Exists(plan.commitManifest.to)) File.Delete(plan.commitManifest.to);
+                if (File.Exists(plan.commitManifest.from)) File.Move(plan.commitManifest.from, plan.commitManifest.to);
+            } catch (Exception e) {
+                Log("提交清单失败：" + e.Message);
+            }
         }
         StartApp(plan);
         Log("已启动新版，relauncher 结束");
