@@ -207,6 +207,14 @@ static int held_under(int pid, const char *link, void *dir)
     return read_link(link, target) && strncmp(target, (const char *)dir, n) == 0 && (target[n] == 0 || target[n] == '/');
 }
 
+/* dir itself is held through this link. */
+static int held_at(int pid, const char *link, void *dir)
+{
+    char target[PATH_MAX];
+    (void)pid;
+    return read_link(link, target) && strcmp(target, (const char *)dir) == 0;
+}
+
 /* ---------------------------------------------------------------- kernel32: files */
 
 static MonoMethod *mono_io_open;
@@ -284,7 +292,8 @@ BOOL CopyFileW(const WCHAR *src, const WCHAR *dst, BOOL failIfExists)
 }
 
 /* Flags: 1 replace an existing file, 8 write through. A directory that another process holds
-   something under (an open file, its current directory, its image) can't be renamed: 32. */
+   something under (an open file, its current directory, its image) can't be renamed: 32 when it
+   holds the directory itself, 5 when it holds something inside it, as Windows answers. */
 BOOL MoveFileExW(const WCHAR *from, const WCHAR *to, int flags)
 {
     char f[PATH_MAX], t[PATH_MAX], real[PATH_MAX];
@@ -295,7 +304,8 @@ BOOL MoveFileExW(const WCHAR *from, const WCHAR *to, int flags)
         if (!(flags & 1)) return fail(ERR_ALREADY_EXISTS);
         if (S_ISDIR(ts.st_mode) || S_ISDIR(fs.st_mode) || read_only(&ts)) return fail(ERR_ACCESS_DENIED);
     }
-    if (S_ISDIR(fs.st_mode) && realpath(f, real) && each_held(held_under, real)) return fail(ERR_SHARING_VIOLATION);
+    if (S_ISDIR(fs.st_mode) && realpath(f, real) && each_held(held_under, real))
+        return fail(each_held(held_at, real) ? ERR_SHARING_VIOLATION : ERR_ACCESS_DENIED);
     if (rename(f, t) != 0) return fail_errno(t);
     if (flags & 8) {
         char *cut = strrchr(t, '/');
