@@ -174,6 +174,22 @@ public class LauncherJobTests
         AssertRelinked(d);
     }
 
+    [Fact]
+    public void StateThatCannotBeCopiedLeavesTheFixedDirectoryAsItWas()
+    {
+        // The user's state is larger than the launcher may write (ulimit -f, in 512-byte blocks).
+        string d = Sandbox.NewDir(), python = d + "/r/resources/assets/python", file = d + "/stage-plan.json", state = new string('s', 300000);
+        Sandbox.WriteJson(file, BrainRoot(d));
+        Put(python + "/main/config/user.json", state);
+        string line = "trap '' XFSZ; ulimit -f 256; exec mono " + Path.Combine(Sandbox.Build, "assist-launcher.exe") + " --sxs-stage " + file;
+        Dictionary<string, object> res;
+        using (Process p = Sandbox.Start("sh", new[] { "-c", line }, null, Env(d)))
+            res = Sandbox.Json.DeserializeObject(p.StandardOutput.ReadLine()) as Dictionary<string, object>;
+        Assert.Equal("swap-failed", ((Dictionary<string, object>)res["brainFixedDir"])["reason"]);
+        Assert.Equal(state, File.ReadAllText(python + "/main/config/user.json"));
+        Assert.Equal(new[] { "main" }, Names(python));
+    }
+
     // A plain install: App.exe and its files at the top, an uninstaller and an old file to clean up.
     static Dictionary<string, object> LegacyRoot(string d)
     {

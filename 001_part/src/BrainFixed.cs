@@ -55,7 +55,8 @@ public static class BrainFixed
     public const string DefaultSrc = "resources\\assets\\python\\main";
 
     /// <summary>
-    /// A move that fails with this code is reported as "busy", and only "busy" leads to a deferred
+    /// A move that fails with this code, or with access denied (what Windows gives while a file
+    /// under the directory is open), is reported as "busy", and only "busy" leads to a deferred
     /// retry. Every other error code ends the attempt.
     /// </summary>
     private const int ERR_SHARING_VIOLATION = 32;
@@ -235,7 +236,7 @@ public static class BrainFixed
 
     //---------------------------------------------------------------- 切换
 
-    /// <summary>挪开旧目录 → rename 新目录 → 写标记 → 删旧目录。旧目录挪不动（ERROR_SHARING_VIOLATION）返回 busy。carried 返回从旧固定目录带过来的文件数。</summary>
+    /// <summary>挪开旧目录 → rename 新目录 → 写标记 → 删旧目录。旧目录挪不动（ERROR_SHARING_VIOLATION 或 ERROR_ACCESS_DENIED）返回 busy。carried 返回从旧固定目录带过来的文件数。</summary>
     static string Swap(string root, Spec s, string version, string versionDir, string staging, string oldName, out int carried)
     {
         carried = 0;
@@ -251,7 +252,7 @@ public static class BrainFixed
             int err0 = FileOps.Move(fd, oldAbs, 0);
             // Nothing has been changed yet at this point, so "busy" leaves the staging tree intact
             // for the background copy to use.
-            if (err0 == ERR_SHARING_VIOLATION) return "busy"; // 旧固定目录被占用，交后台赛跑
+            if (err0 == ERR_SHARING_VIOLATION || err0 == FileOps.ERR_ACCESS_DENIED) return "busy"; // 旧固定目录被占用，交后台赛跑
             if (err0 != 0) return "swap-failed:rename old win32 " + err0;
         }
         // 旧固定目录里的 mutable 文件复制进 staging，carry 项搬进 staging
@@ -259,8 +260,8 @@ public static class BrainFixed
         if (hasOld)
         {
             // State files that the user has written in the old fixed directory replace the fresh
-            // copies Build made. The new version keeps the user's state. Any failure skips that
-            // file silently.
+            // copies Build made. The new version keeps the user's state. A copy that fails puts
+            // the old fixed directory back and ends the swap, so the user's state is not lost.
             foreach (string rel in s.mutable)
             {
                 string[] old = FindCI(oldAbs, rel);
@@ -273,7 +274,8 @@ public static class BrainFixed
                     // The staging copy may be a hard link. It is deleted first so that copying
                     // over it cannot reach through to the version file.
                     FileOps.DeleteFile(nd);
-                    if (FileOps.Copy(old[0], nd, true) != 0) continue;
+                    int cerr = FileOps.Copy(old[0], nd, true);
+                    if (cerr != 0) { FileOps.Move(oldAbs, fd, 0); return "swap-failed:copy " + old[1] + " win32 " + cerr; }
                     uint a = FileOps.Attrs(nd);
                     if (a != uint.MaxValue && (a & 1) != 0) FileOps.SetAttrs(nd, a & ~(uint)1);
                     carried++;
