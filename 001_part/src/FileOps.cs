@@ -32,6 +32,7 @@ public static class FileOps
     const uint OPEN_EXISTING = 3;
 
     const uint FLAG_OPEN_REPARSE_POINT = 0x00200000;
+    const uint FLAG_BACKUP_SEMANTICS = 0x02000000;
     const uint FLAG_SEQUENTIAL_SCAN = 0x08000000;
 
     public const uint ATTR_READONLY = 0x01;
@@ -467,10 +468,10 @@ public static class FileOps
         volume = 0;
         links = 0;
         // The reparse flag identifies a link itself, not its target, so two links to one file do
-        // not compare equal.
+        // not compare equal. Backup semantics lets a directory or a junction be opened too.
         SafeFileHandle h = CreateFileW(ToLongPath(p), FILE_READ_ATTRIBUTES, SHARE_ALL,
                                        IntPtr.Zero, OPEN_EXISTING,
-                                       FLAG_OPEN_REPARSE_POINT, IntPtr.Zero);
+                                       FLAG_OPEN_REPARSE_POINT | FLAG_BACKUP_SEMANTICS, IntPtr.Zero);
         if (h.IsInvalid)
         {
             h.Dispose();
