@@ -182,10 +182,10 @@ public static class BrainFixed
                     err = FileOps.Copy(src, dest, true);
                     if (err != 0) throw new FsError("copy", dest, err);
                     uint a = FileOps.Attrs(dest);
-                    // A copy keeps the read-only bit from the version file. That bit is attribute
-                    // 1, and it is cleared here so the state file stays writable. uint.MaxValue
-                    // means the attributes could not be read.
-                    if (a != uint.MaxValue && (a & 1) != 0) FileOps.SetAttrs(dest, a & ~(uint)1);
+                    // A copy keeps the read-only bit from the version file, and it is cleared here
+                    // so the state file stays writable. INVALID_ATTRS means the attributes could
+                    // not be read.
+                    if (a != FileOps.INVALID_ATTRS && (a & FileOps.ATTR_READONLY) != 0) FileOps.SetAttrs(dest, a & ~FileOps.ATTR_READONLY);
                     copied++;
                 }
                 else
@@ -277,7 +277,7 @@ public static class BrainFixed
                     int cerr = FileOps.Copy(old[0], nd, true);
                     if (cerr != 0) { FileOps.Move(oldAbs, fd, 0); return "swap-failed:copy " + old[1] + " win32 " + cerr; }
                     uint a = FileOps.Attrs(nd);
-                    if (a != uint.MaxValue && (a & 1) != 0) FileOps.SetAttrs(nd, a & ~(uint)1);
+                    if (a != FileOps.INVALID_ATTRS && (a & FileOps.ATTR_READONLY) != 0) FileOps.SetAttrs(nd, a & ~FileOps.ATTR_READONLY);
                     carried++;
                 }
                 catch { }
@@ -300,7 +300,7 @@ public static class BrainFixed
         if (err != 0)
         {
             // 新目录换不进去：搬过去的 carry 项退回，旧固定目录退回原名
-            foreach (string[] b in carriedIn) FileOps.Move(b[1], b[0], 1);
+            foreach (string[] b in carriedIn) FileOps.Move(b[1], b[0], FileOps.MOVE_REPLACE);
             if (hasOld) FileOps.Move(oldAbs, fd, 0);
             return "swap-failed:rename new win32 " + err;
         }

@@ -130,11 +130,11 @@ public static class Holders
         var d = new Dictionary<string, object>();
         uint attrs = FileOps.Attrs(path);
         d["path"] = path;
-        d["exists"] = attrs != uint.MaxValue;
+        d["exists"] = attrs != FileOps.INVALID_ATTRS;
         // A missing path is recorded as -1 after the cast, not as 0, so "no attributes" is not
         // confused with "no flags".
-        d["attrs"] = (long)(attrs == uint.MaxValue ? ulong.MaxValue : attrs);
-        d["readOnly"] = attrs != uint.MaxValue && (attrs & 0x1) != 0;
+        d["attrs"] = (long)(attrs == FileOps.INVALID_ATTRS ? ulong.MaxValue : attrs);
+        d["readOnly"] = attrs != FileOps.INVALID_ATTRS && (attrs & FileOps.ATTR_READONLY) != 0;
         // Each value is a Win32 error code, where 0 means opening with that access would succeed.
         // Together they show whether the directory could be deleted, and whether its parent allows
         // adding or removing children.
@@ -147,8 +147,8 @@ public static class Holders
         // appended as names so the entries that failed are queried as well.
         var names = new List<string> { "" };
         bool truncated = false;
-        // The tree is walked only when the path exists and has the directory attribute, 0x10.
-        if (tree && attrs != uint.MaxValue && (attrs & 0x10) != 0)
+        // The tree is walked only when the path exists and has the directory attribute.
+        if (tree && attrs != FileOps.INVALID_ATTRS && (attrs & FileOps.ATTR_DIRECTORY) != 0)
         {
             var dirs = new List<KeyValuePair<string, FsEntry>>();
             var errs = new List<string>();

@@ -145,8 +145,8 @@ static string AcquireLock(out string detail) {
         int e = FileOps.Write(lockFile, Common.Bytes(info), true);   // createNew
         if (e == 0) { lockHeld = true; return null; }
         if (e == FileOps.ERR_ACCESS_DENIED) { detail = "cannot create " + lockFile; return "not-writable"; }
-        // Besides the file-exists code, 183 (already exists) also means the lock is held.
-        if (e != FileOps.ERR_FILE_EXISTS && e != 183) { detail = "lock: win32 " + e; return "io-error"; }
+        // Besides the file-exists code, already-exists also means the lock is held.
+        if (e != FileOps.ERR_FILE_EXISTS && e != FileOps.ERR_ALREADY_EXISTS) { detail = "lock: win32 " + e; return "io-error"; }
         Dictionary<string, object> held = Common.ReadJson(lockFile);
         // Num is read before the null check; with no JSON, heldPid is 0 and the takeover log shows
         // pid 0.
@@ -241,9 +241,9 @@ static int ProbeRootWritable() {
     string r = p + ".r";
     int e = FileOps.Write(p, new byte[] { 1 }, false);
     if (e != 0) return e;
-    // 0x1 is MOVEFILE_REPLACE_EXISTING. The rename checks that entries can be renamed in the root,
-    // not only created, because the later swaps rely on renames.
-    e = FileOps.Move(p, r, 0x1);   // MOVEFILE_REPLACE_EXISTING
+    // The rename checks that entries can be renamed in the root, not only created, because the
+    // later swaps rely on renames.
+    e = FileOps.Move(p, r, FileOps.MOVE_REPLACE);
     // On a failed rename the probe is still under its first name, so that name is deleted. A
     // failed create leaves nothing to delete.
     if (e != 0) { FileOps.DeleteFile(p); return e; }
@@ -435,9 +435,8 @@ static void RenameDir(string from, string to) {
     // 最后一次失败有进程名时附在 detail。这只说明谁开着文件，不说明是不是真凶。
     string raw = ""; int e = 0;
     for (int i = 0; i < 10; i++) {
-        // 0x8 is MOVEFILE_WRITE_THROUGH, so the call returns only after the rename has reached the
-        // disk.
-        e = FaultOn("stage.rename-denied") ? FileOps.ERR_ACCESS_DENIED : FileOps.Move(from, to, 0x8);  // MOVEFILE_WRITE_THROUGH
+        // Write-through: the call returns only after the rename has reached the disk.
+        e = FaultOn("stage.rename-denied") ? FileOps.ERR_ACCESS_DENIED : FileOps.Move(from, to, FileOps.MOVE_WRITE_THROUGH);
         if (e == 0) return;
         Thread.Sleep(200);
     }
@@ -466,9 +465,9 @@ static void LinkOrCopy(string src, string dst, long size, bool link, bool keepWr
     } else if (!keepWritable) result["linkFallback"] = (int)result["linkFallback"] + 1;
     int e = FileOps.Copy(src, dst, true);
     if (e != 0) throw new FsError("copy", src + " -> " + dst, e);
-    // A copy brings the source's read-only bit (value 1) with it, so that bit is cleared here to
-    // keep the mutable file writable.
-    if (keepWritable) { uint a = FileOps.Attrs(dst); if (a != uint.MaxValue && (a & 1) != 0) FileOps.SetAttrs(dst, a & ~(uint)1); }
+    // A copy brings the source's read-only bit with it, so that bit is cleared here to keep the
+    // mutable file writable.
+    if (keepWritable) { uint a = FileOps.Attrs(dst); if (a != FileOps.INVALID_ATTRS && (a & FileOps.ATTR_READONLY) != 0) FileOps.SetAttrs(dst, a & ~FileOps.ATTR_READONLY); }
     result["copied"] = (int)result["copied"] + 1;
     result["copiedBytes"] = (long)result["copiedBytes"] + size;
     // Mutable copies are always flushed. Other copies are flushed only until 256 are queued.
@@ -479,11 +478,11 @@ static void LinkOrCopy(string src, string dst, long size, bool link, bool keepWr
 static void FlushFiles(List<string> files) {
     foreach (string p in files) {
         uint a = FileOps.Attrs(p);
-        if (a == uint.MaxValue) continue;
+        if (a == FileOps.INVALID_ATTRS) continue;
         // A flush needs a write handle, which a read-only file refuses. The bit is taken off for
         // the flush and put back after.
-        bool w = (a & 1) != 0;
-        if (w) FileOps.SetAttrs(p, a & ~(uint)1);
+        bool w = (a & FileOps.ATTR_READONLY) != 0;
+        if (w) FileOps.SetAttrs(p, a & ~FileOps.ATTR_READONLY);
         FileOps.Flush(p);
         if (w) FileOps.SetAttrs(p, a);
     }
@@ -873,7 +872,7 @@ static void Migrate(Dictionary<string, object> plan) {
         if (lockWhy == null) {
             string curExe = FileOps.Join(versions, current + "\\" + exe);
             uint a = FileOps.Attrs(curExe);
-            if (a != uint.MaxValue && (a & 1) == 0) FileOps.SetAttrs(curExe, a | 1);
+            if (a != FileOps.INVALID_ATTRS && (a & FileOps.ATTR_READONLY) == 0) FileOps.SetAttrs(curExe, a | FileOps.ATTR_READONLY);
         }
         if (!retry) return;
         // A retry relies on the legacy main program, which the version's main program must still
@@ -1072,7 +1071,7 @@ static void SwapRootExe(string exe, string rootExe, string legacy, string newDir
     if (replaced) {
         string verExe = FileOps.Join(newDir, exe);
         uint a = FileOps.Attrs(verExe);
-        if (a != uint.MaxValue) FileOps.SetAttrs(verExe, a | 1);
+        if (a != FileOps.INVALID_ATTRS) FileOps.SetAttrs(verExe, a | FileOps.ATTR_READONLY);
     }
     if (se != 0) throw new FsError("swap", next + " -> " + rootExe, se);
     FaultAt("migrate.after-swap");
