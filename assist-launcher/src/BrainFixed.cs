@@ -29,7 +29,7 @@ public static class BrainFixed
     public class Spec
     {
         public string exe;
-        public string src = "resources\\assets\\python\\main";
+        public string src = DefaultSrc;
         public HashSet<string> mutable = new HashSet<string>();
         public List<string> carry = new List<string>();
 
@@ -478,12 +478,12 @@ public static class BrainFixed
         string root;
         try { root = Common.NormalizeRoot(rootArg); }
         catch { return 0; }
-        Common.SetLog(FileOps.Join(Common.DefaultStateDir(root), "tool.log"), 512 * 1024);
+        Common.SetLog(FileOps.Join(Common.DefaultStateDir(root), "tool.log"), Common.ToolLogCap);
         Spec s = new Spec();
         if (!string.IsNullOrEmpty(srcArg)) s.src = srcArg.Replace('/', '\\');
         string pendingFile = PendingFile(root, s);
         int mypid = Process.GetCurrentProcess().Id;
-        Common.Log("assist-sxs-launcher:1 固定目录后台副本开始，安装根 " + root);
+        Common.Log(Common.Marker + " 固定目录后台副本开始，安装根 " + root);
         Dictionary<string, object> pend = null;
         // 父进程起好本副本后才把 pid 补进待铺标记，最多等 10 秒
         for (int w = 0; w < 100; w++)

@@ -135,7 +135,7 @@ static bool PidAlive(int pid, long startTicks) {
 // 返回 null 成功，否则是 reason。
 static string AcquireLock(out string detail) {
     detail = null;
-    lockFile = FileOps.Join(versions, ".stage.lock");
+    lockFile = FileOps.Join(versions, Common.LockName);
     // Two attempts: the second one follows a takeover of a stale lock. If that create also
     // collides, the lock is reported as contended.
     for (int attempt = 0; attempt < 2; attempt++) {
@@ -421,7 +421,7 @@ static void WriteOkMarker(string dir, string version, string exe) {
     m["schema"] = 1; m["version"] = version; m["exe"] = exe;
     // The timestamp is milliseconds since the Unix epoch in UTC.
     m["verifiedAt"] = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
-    string p = FileOps.Join(dir, ".sxs-ok.json");
+    string p = FileOps.Join(dir, Common.OkMarkerName);
     // The old marker is removed first because the write below is create-new and fails if a marker
     // already exists.
     FileOps.DeleteFile(p);
@@ -451,7 +451,7 @@ static void RenameDir(string from, string to) {
 static bool RemoveVersionDir(string dir, List<string> failures) {
     if (!FileOps.Exists(dir)) return true;
     // 先摘校验标记，再删目录树。这个顺序不能反过来。
-    FileOps.DeleteFile(FileOps.Join(dir, ".sxs-ok.json"));
+    FileOps.DeleteFile(FileOps.Join(dir, Common.OkMarkerName));
     return FileOps.DeleteTree(dir, failures);
 }
 
@@ -511,8 +511,8 @@ public static int RunPlan(string m, string planPath, bool isElevated, string par
     // Only the mode and the plan path are passed on. The elevated copy reads everything else from
     // the same plan file.
     selfArgs = new string[] { "--sxs-" + mode, planPath };
-    Common.SetLog(Common.Str(plan, "logFile"), 512 << 10);
-    Common.Log("assist-sxs-launcher:1 " + mode + " 开始，计划 " + planPath + (elevated ? "（提权副本）" : ""));
+    Common.SetLog(Common.Str(plan, "logFile"), Common.ToolLogCap);
+    Common.Log(Common.Marker + " " + mode + " 开始，计划 " + planPath + (elevated ? "（提权副本）" : ""));
     object fi;
     if (plan.TryGetValue("faultInjection", out fi)) InitFault(Common.Str(fi as Dictionary<string, object>, "spec"));
     // 提权时由父进程事先建好，不在此删除。
@@ -636,7 +636,7 @@ static void Stage(Dictionary<string, object> plan) {
         string k = kv.Key.ToLowerInvariant();
         // The old ok marker is never carried over; a fresh one is written after the new tree is
         // verified.
-        if (k == ".sxs-ok.json" || deletions.Contains(k) || planKeys.Contains(k) || Dropped(drop, Fwd(kv.Key))) continue;
+        if (k == Common.OkMarkerName || deletions.Contains(k) || planKeys.Contains(k) || Dropped(drop, Fwd(kv.Key))) continue;
         carried.Add(kv);
     }
     Dictionary<string, string> dirs = new Dictionary<string, string>();   // lower → rel
@@ -720,7 +720,7 @@ static void Stage(Dictionary<string, object> plan) {
     CheckAbort();
     // The launcher is updated before trial and pointer are written. Its result is only recorded
     // and never makes the stage fail.
-    UpdateRootLauncher(FileOps.Join(root, exe), FileOps.Join(newDir, "resources\\assets\\launcher\\assist-launcher.exe"));
+    UpdateRootLauncher(FileOps.Join(root, exe), FileOps.Join(newDir, Common.LauncherRel));
     FaultAt("stage.after-launcher");
 
     // trial.json 写在 pointer.json 之前。
@@ -813,7 +813,7 @@ static void UpdateRootLauncher(string rootExe, string shipped) {
 
 // 上一次留下的版本目录能不能直接用：校验标记对得上，可写文件在，其余文件都还链着安装根（主程序对 exeSource）。
 static bool CanReuse(string dir, string version, string exe, List<PlanFile> files, HashSet<string> mutable, string exeKey, string exeSource) {
-    Dictionary<string, object> ok = Common.ReadJson(FileOps.Join(dir, ".sxs-ok.json"));
+    Dictionary<string, object> ok = Common.ReadJson(FileOps.Join(dir, Common.OkMarkerName));
     // A missing or different marker, version or exe name means the directory cannot be reused.
     if (Common.Str(ok, "version") != version || Common.Str(ok, "exe") != exe) return false;
     foreach (PlanFile f in files) {
@@ -927,7 +927,7 @@ static void Migrate(Dictionary<string, object> plan) {
     List<string> leftoverFail = new List<string>();
     foreach (FsEntry e in FileOps.List(versions)) {
         // The lock file this run holds is skipped while everything else in versions is cleared.
-        if (e.name == ".stage.lock") continue;
+        if (e.name == Common.LockName) continue;
         if (reuse && string.Equals(e.name, version, StringComparison.OrdinalIgnoreCase)) continue;
         string p = FileOps.Join(versions, e.name);
         if (e.isDir) RemoveVersionDir(p, leftoverFail);
@@ -1009,7 +1009,7 @@ static void Migrate(Dictionary<string, object> plan) {
     journal["mutable"] = mutableRels;
     // The journal is written before the rename and the pointer, so a run killed after those steps
     // still leaves a record for cleanup and the deferred swap.
-    FileOps.WriteAtomic(FileOps.Join(root, "migrate-journal.json"), Common.Bytes(journal));
+    FileOps.WriteAtomic(FileOps.Join(root, Common.JournalName), Common.Bytes(journal));
     FaultAt("migrate.after-journal");
     CheckAbort();
     // On reuse the directory is already in place, so no rename is needed and there is nothing to
@@ -1126,7 +1126,7 @@ static bool Protected(string rel, string exe) {
     string top = rel.Split('\\')[0].ToLowerInvariant();
     // Names starting with "unins" or ".", and those ending in .legacy.exe or .exe.new, are never
     // on the cleanup list.
-    return top == "versions" || top == "current.json" || top == "migrate-journal.json" || top == exe.ToLowerInvariant()
+    return top == "versions" || top == Common.PointerName || top == Common.JournalName || top == exe.ToLowerInvariant()
         || top.StartsWith("unins") || top.StartsWith(".") || top.EndsWith(".legacy.exe") || top.EndsWith(".exe.new");
 }
 
@@ -1143,8 +1143,8 @@ public static int RunRootTool(string m, string rootArg, string[] argv, string re
         resultFile = string.IsNullOrEmpty(resFile) ? null : Path.GetFullPath(resFile).Replace('/', '\\');
     } catch { return 2; }
     selfArgs = argv;
-    Common.SetLog(string.IsNullOrEmpty(logArg) ? FileOps.Join(stateDir, "tool.log") : logArg, 512 << 10);
-    Common.Log("assist-sxs-launcher:1 " + mode + " 开始，安装根 " + root + (elevated ? "（提权副本）" : ""));
+    Common.SetLog(string.IsNullOrEmpty(logArg) ? FileOps.Join(stateDir, "tool.log") : logArg, Common.ToolLogCap);
+    Common.Log(Common.Marker + " " + mode + " 开始，安装根 " + root + (elevated ? "（提权副本）" : ""));
     InitFault(faultArg);
     WatchParent(parentSpec);
 
@@ -1181,7 +1181,7 @@ public static int RunRootTool(string m, string rootArg, string[] argv, string re
 // 迁移第二段：版本目录已建好、安装根主程序还没换时，照清理清单把小启动器换进去。
 static void MigrateSwap() {
     Stopwatch sw = Stopwatch.StartNew();
-    string journalPath = FileOps.Join(root, "migrate-journal.json");
+    string journalPath = FileOps.Join(root, Common.JournalName);
     Dictionary<string, object> journal = Common.ReadJson(journalPath);
     string version = Common.Str(journal, "version"), exe = Common.Str(journal, "exe");
     if (journal == null || !Common.SafeName(version) || !Common.SafeName(exe) || !exe.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
@@ -1204,7 +1204,7 @@ static void MigrateSwap() {
         result["alreadySwapped"] = true;
         return;
     }
-    Dictionary<string, object> ok = Common.ReadJson(FileOps.Join(newDir, ".sxs-ok.json"));
+    Dictionary<string, object> ok = Common.ReadJson(FileOps.Join(newDir, Common.OkMarkerName));
     string stale = null;
     if (ptr == null) stale = "pointer unusable: " + whyP;
     else if (Common.Str(ptr, "current") != version || !string.Equals(Common.Str(ptr, "exe"), exe, StringComparison.OrdinalIgnoreCase)
@@ -1219,9 +1219,9 @@ static void MigrateSwap() {
         Common.Log("迁移准备已失效（" + stale + "），" + (de == 0 ? "已删清理清单" : "清理清单删不掉 win32 " + de));
         throw new ToolFail("not-prepared", stale);
     }
-    string launcherSrc = FileOps.Join(newDir, "resources\\assets\\launcher\\assist-launcher.exe");
+    string launcherSrc = FileOps.Join(newDir, Common.LauncherRel);
     // If the version does not ship a launcher, the copy in the root's own resources is used.
-    if (!Common.HasMarker(launcherSrc)) launcherSrc = FileOps.Join(root, "resources\\assets\\launcher\\assist-launcher.exe");
+    if (!Common.HasMarker(launcherSrc)) launcherSrc = FileOps.Join(root, Common.LauncherRel);
     if (!Common.HasMarker(launcherSrc)) throw new ToolFail("bad-layout", "no launcher to install under " + newDir);
 
     int probeRoot = ProbeRootWritable();
@@ -1266,7 +1266,7 @@ static void Gc(List<object> removed, List<object> failed, List<object> kept) {
     if (lockWhy != null) throw new ToolFail(lockWhy, lockDetail);
     foreach (FsEntry e in FileOps.List(versions)) {
         string p = FileOps.Join(versions, e.name);
-        if (e.name == ".stage.lock") continue;
+        if (e.name == Common.LockName) continue;
         if (!e.isDir) { if (e.name.StartsWith(".probe-")) Remove(p, false, removed, failed); }
         else if (e.name.StartsWith(".staging-")) Remove(p, true, removed, failed);
         else if (!e.name.StartsWith(".")) {
@@ -1293,7 +1293,7 @@ static string MigrateCleanup(List<object> removed, List<object> failed, string c
     if (ptr == null) throw new ToolFail("bad-layout", whyP);
     string current = Common.Str(ptr, "current"), exe = Common.Str(ptr, "exe"), legacyName = Common.Str(ptr, "legacyExe");
     if (confirmVersion == null) confirmVersion = current;
-    string journalPath = FileOps.Join(root, "migrate-journal.json");
+    string journalPath = FileOps.Join(root, Common.JournalName);
     Dictionary<string, object> journal = Common.ReadJson(journalPath);
     // With no legacy name in the pointer and no journal, migration cleanup has nothing to do.
     if (string.IsNullOrEmpty(legacyName) && journal == null) return "nothing-to-do";
