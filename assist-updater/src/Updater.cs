@@ -142,8 +142,7 @@ public static class Updater {
     }
 
     static void DoUpdate(string planPath) {
-        JavaScriptSerializer serializer = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
-        Plan plan = serializer.Deserialize<Plan>(File.ReadAllText(planPath, Encoding.UTF8));
+        Plan plan = Json.Deserialize<Plan>(File.ReadAllText(planPath, Encoding.UTF8));
         Log("已读 plan：pid=" + plan.pid + " ops=" + plan.ops.Count);
         try {
             // GetProcessById throws when the pid has already exited, and the catch treats that the
@@ -414,7 +413,7 @@ public static class Updater {
                 { "opCount", plan.ops.Count },
                 { "startedAt", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ") }
             };
-            string body = new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Serialize(lockInfo);
+            string body = Json.Serialize(lockInfo);
             File.WriteAllText(plan.lockPath, body, new UTF8Encoding(false));
             Log("已写运行锁 pid=" + Process.GetCurrentProcess().Id);
         } catch (Exception e) {
@@ -503,7 +502,7 @@ public static class Updater {
                 { "at", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ") }
             };
             if (shell != null) r["shell"] = shell;
-            string body = new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Serialize(r);
+            string body = Json.Serialize(r);
             File.WriteAllText(plan.receiptPath, body, new UTF8Encoding(false));
             Log("已写落地收据 ok=" + (res.ok && !rolledBack) +
                 " verified=" + res.verified + "/" + res.total);
