@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 // 内部大脑始终指向的固定目录。
@@ -561,13 +562,11 @@ public static class BrainFixed
         bool pbusy = wp > 0 && alive(wp);
         string ps = pbusy ? Common.Str(pend, "staging") : null;
         if (pend != null && !pbusy && FileOps.DeleteFile(pendingFile) == 0) removed.Add(pendingFile);
-        System.Text.RegularExpressions.Regex rx = new System.Text.RegularExpressions.Regex(
-            "^" + System.Text.RegularExpressions.Regex.Escape(name) + @"\.(new|old)-(\d+)$",
-            System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        Regex rx = new Regex("^" + Regex.Escape(name) + @"\.(new|old)-(\d+)$", RegexOptions.IgnoreCase);
         foreach (FsEntry e in FileOps.List(parent))
         {
             if (!e.isDir) continue;
-            System.Text.RegularExpressions.Match m = rx.Match(e.name);
+            Match m = rx.Match(e.name);
             if (!m.Success) continue;
             int pid;
             int.TryParse(m.Groups[2].Value, out pid);

@@ -834,7 +834,7 @@ public static class FileOps
             {
                 // For example, 8 sectors per cluster times 512 bytes per sector gives a cluster of
                 // 4096. A zero factor keeps the 4096 default.
-                cluster = (long)sectorsPerCluster * (long)bytesPerSector;
+                cluster = (long)sectorsPerCluster * bytesPerSector;
             }
         }
         return true;

@@ -433,7 +433,7 @@ static void WriteOkMarker(string dir, string version, string exe) {
 static void RenameDir(string from, string to) {
     // 整棵树刚建成、刚校验，可能正被病毒扫描之类的进程打开：重试十次，每次隔 200 毫秒。
     // 最后一次失败有进程名时附在 detail。这只说明谁开着文件，不说明是不是真凶。
-    string raw = ""; int e = 0;
+    string hint = ""; int e = 0;
     for (int i = 0; i < 10; i++) {
         // Write-through: the call returns only after the rename has reached the disk.
         e = FaultOn("stage.rename-denied") ? FileOps.ERR_ACCESS_DENIED : FileOps.Move(from, to, FileOps.MOVE_WRITE_THROUGH);
@@ -442,8 +442,7 @@ static void RenameDir(string from, string to) {
     }
     // Lock holders are only looked up for access-denied or sharing errors. Other codes are
     // reported without that summary.
-    if (e == FileOps.ERR_ACCESS_DENIED || e == FileOps.ERR_SHARING_VIOLATION) raw = " | " + Holders.SafeSummary(from, true);
-    string hint = raw;
+    if (e == FileOps.ERR_ACCESS_DENIED || e == FileOps.ERR_SHARING_VIOLATION) hint = " | " + Holders.SafeSummary(from, true);
     if (hint.Length > 0) Common.Log("改名失败诊断：" + hint);
     throw new FsError("rename", from + " -> " + to + hint, e);
 }
@@ -501,7 +500,7 @@ public static int RunPlan(string m, string planPath, bool isElevated, string par
     try {
         // A plan that cannot be read or parsed returns 2 with no result written, because the
         // result path itself lives inside the plan.
-        planPath = System.IO.Path.GetFullPath(planPath);
+        planPath = Path.GetFullPath(planPath);
         plan = Common.ParseObject(FileOps.ReadText(planPath));
     } catch { return 2; }
     if (plan == null) return 2;
