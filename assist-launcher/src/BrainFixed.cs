@@ -81,7 +81,7 @@ public static class BrainFixed
         if (!string.IsNullOrEmpty(src)) s.src = normRel(src);
         s.exe = Common.Str(d, "exe");
         if (!Common.SafeName(s.exe)) throw new ToolFail("bad-plan", "brainFixedDir.exe invalid");
-        // Entries are lower-cased so they match the Lower(r2) lookup in Build. Carry entries keep
+        // Entries are lower-cased so they match the Lower(child) lookup in Build. Carry entries keep
         // their case because FindCI resolves them.
         foreach (object m in Common.Arr(d, "mutable")) s.mutable.Add(Lower(normRel(m as string)));
         foreach (object c in Common.Arr(d, "carry")) s.carry.Add(normRel(c as string));
@@ -161,23 +161,23 @@ public static class BrainFixed
             string rel = stack.Pop();
             foreach (FsEntry e in (rel.Length == 0 ? FileOps.List(from) : FileOps.List(FileOps.Join(from, rel))))
             {
-                string r2 = rel.Length == 0 ? e.name : rel + "\\" + e.name;
+                string child = rel.Length == 0 ? e.name : rel + "\\" + e.name;
                 // Reparse-point directories are neither followed nor recreated. A linked tree
                 // would otherwise be walked into, or linked outside the version.
                 if (e.isDir && !e.isReparse)
                 {
                     if (s.skipDirs.Contains(e.name)) continue;
-                    err = FileOps.MakeDir(FileOps.Join(to, r2));
-                    if (err != 0) throw new FsError("mkdir", FileOps.Join(to, r2), err);
-                    stack.Push(r2);
+                    err = FileOps.MakeDir(FileOps.Join(to, child));
+                    if (err != 0) throw new FsError("mkdir", FileOps.Join(to, child), err);
+                    stack.Push(child);
                     continue;
                 }
                 if (e.isDir) continue; // reparse 目录跳过
                 files++;
-                string src = FileOps.Join(from, r2), dest = FileOps.Join(to, r2);
+                string src = FileOps.Join(from, child), dest = FileOps.Join(to, child);
                 // Matching uses the path relative to the version root, lower-cased. Example:
                 // "Data\\State.DB" matches the mutable entry "data\\state.db".
-                if (s.mutable.Contains(Lower(r2)))
+                if (s.mutable.Contains(Lower(child)))
                 {
                     // 独立副本：真状态文件后续写入不能穿到版本目录
                     err = FileOps.Copy(src, dest, true);
@@ -250,11 +250,11 @@ public static class BrainFixed
             // move would fail while that name is taken.
             if (FileOps.Exists(oldAbs) && !FileOps.DeleteTree(oldAbs, null))
                 return "swap-failed:old name taken";
-            int err0 = FileOps.Move(fd, oldAbs, 0);
+            int oldErr = FileOps.Move(fd, oldAbs, 0);
             // Nothing has been changed yet at this point, so "busy" leaves the staging tree intact
             // for the background copy to use.
-            if (err0 == ERR_SHARING_VIOLATION || err0 == FileOps.ERR_ACCESS_DENIED) return "busy"; // 旧固定目录被占用，交后台赛跑
-            if (err0 != 0) return "swap-failed:rename old win32 " + err0;
+            if (oldErr == ERR_SHARING_VIOLATION || oldErr == FileOps.ERR_ACCESS_DENIED) return "busy"; // 旧固定目录被占用，交后台赛跑
+            if (oldErr != 0) return "swap-failed:rename old win32 " + oldErr;
         }
         // 旧固定目录里的 mutable 文件复制进 staging，carry 项搬进 staging
         List<string[]> carriedIn = new List<string[]>();
@@ -359,11 +359,11 @@ public static class BrainFixed
 
     static Dictionary<string, object> InstallInner(string root, string version, string versionDir, Spec s)
     {
-        string ptr;
-        Dictionary<string, object> pbase = Common.ReadPointer(root, out ptr);
+        string whyP;
+        Dictionary<string, object> ptr = Common.ReadPointer(root, out whyP);
         // A non-empty legacyExe in the pointer means a migration is still in progress. The fixed
         // directory is left untouched.
-        if (pbase != null && !string.IsNullOrEmpty(Common.Str(pbase, "legacyExe")))
+        if (ptr != null && !string.IsNullOrEmpty(Common.Str(ptr, "legacyExe")))
         {
             // 老布局还没迁移干净，固定目录留给迁移去铺
             return Res(false, "migration-not-cleaned", null);
@@ -402,16 +402,16 @@ public static class BrainFixed
         }
 
         int carried;
-        string sw = Swap(root, s, version, versionDir, staging, name + ".old-" + pid, out carried);
+        string outcome = Swap(root, s, version, versionDir, staging, name + ".old-" + pid, out carried);
         Dictionary<string, object> r;
-        if (sw == "relinked" || sw == "marker-write-failed")
+        if (outcome == "relinked" || outcome == "marker-write-failed")
         {
-            r = Res(true, sw, null);
+            r = Res(true, outcome, null);
             // A successful swap makes any earlier pending request obsolete. Deleting the pending
             // file causes a running waiter to exit on its next check.
             FileOps.DeleteFile(PendingFile(root, s)); // 旧赛跑作废
         }
-        else if (sw == "busy" && s.defer)
+        else if (outcome == "busy" && s.defer)
         {
             r = Res(false, "fixed-dir-busy", "the running brain holds the fixed directory; deferred to a background copy");
             // Only the staging directory's name is passed. RunWait resolves it against the parent
@@ -424,7 +424,7 @@ public static class BrainFixed
         else
         {
             FileOps.DeleteTree(staging, null);
-            r = sw == "busy" ? Res(false, "fixed-dir-busy", null) : Res(false, "swap-failed", sw.Substring(sw.IndexOf(':') + 1));
+            r = outcome == "busy" ? Res(false, "fixed-dir-busy", null) : Res(false, "swap-failed", outcome.Substring(outcome.IndexOf(':') + 1));
             r["deferred"] = false;
         }
         r["files"] = cnt[0];
@@ -496,35 +496,35 @@ public static class BrainFixed
         }
         if (pend == null) { Common.Log("待铺标记不是给本副本的，退出"); return 0; }
         Dictionary<string, object> pspec = pend["spec"] as Dictionary<string, object>;
-        Spec s2;
-        try { s2 = Parse(pspec, p => p.Replace('/', '\\')); }
+        Spec spec;
+        try { spec = Parse(pspec, p => p.Replace('/', '\\')); }
         catch { Common.Log("待铺标记读不懂，放弃"); FileOps.DeleteFile(pendingFile); return 0; }
         string version = Common.Str(pend, "version");
         string versionDir = Common.Str(pend, "versionDir");
-        string staging = FileOps.Join(FileOps.Parent(FixedDir(root, s2)), Common.Str(pend, "staging"));
+        string staging = FileOps.Join(FileOps.Parent(FixedDir(root, spec)), Common.Str(pend, "staging"));
         long deadline = Common.Num(pend, "deadline", 0);
         // Each waiter uses its own ".old-<pid>" name, so it does not collide with the parent's or
         // another waiter's leftovers.
-        string oldName = FileOps.Name(FixedDir(root, s2)) + ".old-" + mypid;
+        string oldName = FileOps.Name(FixedDir(root, spec)) + ".old-" + mypid;
         int carriedSum;
         string r;
         do
         {
             Thread.Sleep(300);
-            Dictionary<string, object> pend2 = Common.ReadJson(pendingFile);
-            if (pend2 == null || Common.Num(pend2, "waiterPid", 0) != mypid)
+            Dictionary<string, object> latest = Common.ReadJson(pendingFile);
+            if (latest == null || Common.Num(latest, "waiterPid", 0) != mypid)
             {
                 // 标记被别的进程换了就别删 staging
-                if (pend2 == null || Common.Str(pend2, "staging") != FileOps.Name(staging)) FileOps.DeleteTree(staging, null);
+                if (latest == null || Common.Str(latest, "staging") != FileOps.Name(staging)) FileOps.DeleteTree(staging, null);
                 Common.Log("待铺标记已不是本副本的，退出");
                 return 0;
             }
-            long now0 = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
-            string ptr;
-            Dictionary<string, object> cur0 = Common.ReadPointer(root, out ptr);
+            long now = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
+            string whyP;
+            Dictionary<string, object> ptr = Common.ReadPointer(root, out whyP);
             string gone = null;
-            if (now0 > deadline) gone = "deadline";
-            else if (cur0 != null && Common.Str(cur0, "current") != version) gone = "superseded";
+            if (now > deadline) gone = "deadline";
+            else if (ptr != null && Common.Str(ptr, "current") != version) gone = "superseded";
             else if (!FileOps.IsDir(staging)) gone = "staging-missing";
             if (gone != null)
             {
@@ -533,7 +533,7 @@ public static class BrainFixed
                 Common.Log("固定目录后台副本放弃：" + gone);
                 return 0;
             }
-            r = Swap(root, s2, version, versionDir, staging, oldName, out carriedSum);
+            r = Swap(root, spec, version, versionDir, staging, oldName, out carriedSum);
         } while (r == "busy");
         // On every other failure, Swap has already restored the old fixed directory, so the
         // staging tree is no longer needed.

@@ -742,8 +742,8 @@ static void Stage(Dictionary<string, object> plan) {
         Dictionary<string, object> tc = new Dictionary<string, object>();
         List<object> tcRemoved = new List<object>(), tcFailed = new List<object>();
         try {
-            string recov = MigrateCleanup(tcRemoved, tcFailed, from, trial, true);
-            tc["ok"] = tcFailed.Count == 0; tc["reason"] = recov ?? (tcFailed.Count == 0 ? "cleaned" : "partial");
+            string note = MigrateCleanup(tcRemoved, tcFailed, from, trial, true);
+            tc["ok"] = tcFailed.Count == 0; tc["reason"] = note ?? (tcFailed.Count == 0 ? "cleaned" : "partial");
         } catch (ToolFail tfe) { tc["ok"] = false; tc["reason"] = tfe.reason; tc["detail"] = tfe.Message; }
         catch (Exception e) { tc["ok"] = false; tc["reason"] = "io-error"; tc["detail"] = e.Message; }
         tc["removed"] = tcRemoved.Count; tc["failed"] = tcFailed;
